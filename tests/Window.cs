@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -14,6 +16,7 @@ namespace Tropa.Tests {
     class Window : IDisposable {
         public readonly string Local;
         public MainForm Form;
+        readonly List<Process> running = new List<Process>();
 
         public Window() {
             Local = Path.Combine(Path.GetTempPath(), "tropa-" + Guid.NewGuid().ToString("N"));
@@ -30,6 +33,30 @@ namespace Tropa.Tests {
             Form.Show();
             Application.DoEvents();
             return Form;
+        }
+
+        /// <summary>
+        /// Installs a browser the way Browser.Path finds it: an empty executable under the user's
+        /// local application data.
+        /// </summary>
+        public void Install(string relativePath) {
+            string p = Path.Combine(Local, relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(p));
+            File.WriteAllText(p, "");
+        }
+
+        /// <summary>
+        /// A process named name, as a running browser shows to Process.GetProcessesByName.
+        /// </summary>
+        public void Run(string name) {
+            string exe = Path.Combine(Local, name);
+            File.Copy("/bin/sleep", exe);
+            running.Add(Process.Start(exe, "60"));
+            Thread.Sleep(200);
+        }
+
+        public void Refresh() {
+            typeof(MainForm).GetMethod("Refresh2", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, null);
         }
 
         public T Get<T>(string field) {
@@ -55,6 +82,7 @@ namespace Tropa.Tests {
 
         public void Dispose() {
             if (Form != null) Form.Dispose();
+            foreach (var p in running) p.Kill();
         }
     }
 }
