@@ -88,7 +88,7 @@ namespace Tropa {
             // Same size and position as bCert, so the two cards line up.
             bOff = new Btn { Text = "Отключить", Size = new Size(Theme.Scale(118), Theme.Scale(38)),
                              Location = new Point(P + CW - Theme.Scale(140), P + Theme.Scale(33)), Parent = sCard };
-            bOff.Click += delegate { Core.Disable(); Refresh2(); Msg("Доверие отключено во всех браузерах.", Theme.Sec); };
+            bOff.Click += delegate { Core.Disable(); RefreshView(); Msg("Доверие отключено во всех браузерах.", Theme.Sec); };
 
             // ── сертификат ──
             int ci = Theme.Body.Height + Theme.Scale(18);
@@ -206,7 +206,7 @@ namespace Tropa {
                 SendMessage(tAdd.Handle, EM_SETCUEBANNER, (IntPtr)1, "добавить сайт, например bank.ru");
                 Core.MigrateFromZamok();
                 domains = Core.LoadDomains();
-                Refresh2();
+                RefreshView();
             };
         }
 
@@ -251,7 +251,7 @@ namespace Tropa {
 
         // ── обновление ──────────────────────────────────────────────────
 
-        void Refresh2() {
+        void RefreshView() {
             // Everything is re-read from disk and the process list on each call. No state is
             // cached between calls except domains.
             cert = Core.LoadCert();
@@ -359,7 +359,7 @@ namespace Tropa {
                 // there.
                 BeginInvoke((Action)delegate {
                     bCert.Enabled = true;
-                    Refresh2();
+                    RefreshView();
                     if (err != null) Msg(err, Theme.Err); else Msg("Сертификат скачан, отпечаток проверен.", Theme.SuccessColor);
                 });
             }) { IsBackground = true }.Start();
@@ -377,7 +377,7 @@ namespace Tropa {
             domains.Sort(StringComparer.Ordinal);
             Core.SaveDomains(domains);
             tAdd.Clear();
-            Refresh2();
+            RefreshView();
             int i = list.Items.IndexOf(d);
             if (i >= 0) {
                 list.ClearSelected();
@@ -394,7 +394,7 @@ namespace Tropa {
             // Removes one occurrence per selected string.
             foreach (var d in sel) domains.Remove(d);
             Core.SaveDomains(domains);
-            Refresh2();
+            RefreshView();
             Msg("Удалено: " + sel.Count + ". Нажмите «Применить».", Theme.Sec);
         }
 
@@ -431,7 +431,7 @@ namespace Tropa {
                         domains = domains.Distinct().ToList();
                         domains.Sort(StringComparer.Ordinal);
                         Core.SaveDomains(domains);
-                        Refresh2();
+                        RefreshView();
                         Msg(host + ": в сертификате есть и " + string.Join(", ", extra.ToArray()) + " — добавил, иначе не сработает.", Theme.SuccessColor);
                     } else {
                         Msg(host + " — сертификат Минцифры, всё нужное в списке.", Theme.SuccessColor);
@@ -441,13 +441,13 @@ namespace Tropa {
         }
 
         void DoApply() {
-            // Checks the certificate loaded by the last Refresh2, not the file on disk.
+            // Checks the certificate loaded by the last RefreshView, not the file on disk.
             if (!Core.CertValid(cert)) { Msg("Сначала скачайте сертификат.", Theme.Err); return; }
             var inst = Core.Installed();
             if (inst.Count == 0) { Msg("Не найдено ни одного браузера на Chromium.", Theme.Err); return; }
             try {
                 Core.Apply(cert, domains, inst);
-                Refresh2();
+                RefreshView();
                 Msg("Готово: " + string.Join(", ", inst.Select(b => b.Name).ToArray()) + ". Закройте браузер полностью и откройте заново.", Theme.SuccessColor);
             } catch (Exception e) {
                 Msg("Ошибка записи: " + e.Message, Theme.Err);

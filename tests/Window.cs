@@ -56,7 +56,7 @@ namespace Tropa.Tests {
         }
 
         public void Refresh() {
-            typeof(MainForm).GetMethod("Refresh2", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, null);
+            typeof(MainForm).GetMethod("RefreshView", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, null);
         }
 
         public T Get<T>(string field) {
