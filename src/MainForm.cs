@@ -91,9 +91,9 @@ namespace Tropa {
             bOff.Click += delegate { Core.Disable(); RefreshView(); Msg("Доверие отключено во всех браузерах.", Theme.Sec); };
 
             // ── сертификат ──
-            int ci = Theme.Body.Height + Theme.Scale(18);
-            int ch = Theme.Body.Height + Theme.Scale(16);
-            int cl = Theme.Body.Height + Theme.Scale(8);
+            int inputH = Theme.Body.Height + Theme.Scale(18);
+            int smallBtnH = Theme.Body.Height + Theme.Scale(16);
+            int rowH = Theme.Body.Height + Theme.Scale(8);
 
             int cardY = Theme.Scale(216);
             var cCard = NewCard(cardY, Theme.Scale(112));
@@ -111,10 +111,10 @@ namespace Tropa {
             // ── список ──
             int pillW = CW - Theme.Scale(60) - Theme.Scale(118);
             int py = P + Theme.Scale(20);
-            // Layout inside the list card runs top to bottom: title, input row (height ci),
+            // Layout inside the list card runs top to bottom: title, input row (height inputH),
             // message line, then the list. Each offset is built from the one above.
             int fy = py + Theme.SubtitleFont.Height + Theme.Scale(14);                   // верх строки ввода
-            int cy = fy + ci + Theme.Scale(10);                            // верх строки состояния
+            int cy = fy + inputH + Theme.Scale(10);                            // верх строки состояния
             int ly = cy + Theme.Small.Height + Theme.Scale(8);                 // верх списка
 
             // 216 + 124 places the list card just below the 112-high certificate card, plus its
@@ -126,65 +126,65 @@ namespace Tropa {
             const int RowsMin = 3, RowsMax = 6;
 
             // Сколько строк списка помещается на экране, от RowsMin до RowsMax.
-            int fixedH = ltop + (ly - P) + Theme.Scale(14) + ch + Theme.Scale(24) + Theme.Scale(18) + btnH + Theme.Scale(24);
+            int fixedH = ltop + (ly - P) + Theme.Scale(14) + smallBtnH + Theme.Scale(24) + Theme.Scale(18) + btnH + Theme.Scale(24);
             int avail = Screen.PrimaryScreen.WorkingArea.Height
                         - SystemInformation.CaptionHeight - Theme.Scale(24);
-            // Integer division floors the result. For example, 250 spare pixels with cl = 28 gives
+            // Integer division floors the result. For example, 250 spare pixels with rowH = 28 gives
             // 8, which is clamped to 6. A negative result on a short screen is clamped up to 3.
-            int cardi = (avail - fixedH) / cl;
-            if (cardi > RowsMax) cardi = RowsMax;
-            if (cardi < RowsMin) cardi = RowsMin;
-            int fit = cl * cardi;
+            int rows = (avail - fixedH) / rowH;
+            if (rows > RowsMax) rows = RowsMax;
+            if (rows < RowsMin) rows = RowsMin;
+            int fit = rowH * rows;
 
-            int list1 = ly + fit + Theme.Scale(14);
+            int buttonsY = ly + fit + Theme.Scale(14);
             // Card height below the list: the button row plus its margins, minus the inset NewCard
             // adds back.
-            int tail1 = list1 + (ch + Theme.Scale(24) - P);
+            int listCardH = buttonsY + (smallBtnH + Theme.Scale(24) - P);
 
-            var lcard2 = NewCard(ltop, tail1);
-            lcard2.Controls.Add(new PaintedLabel { Text = "Сайты, которым доверяем", Font = Theme.SubtitleFont, ForeColor = Theme.PrimaryText,
+            var lCard = NewCard(ltop, listCardH);
+            lCard.Controls.Add(new PaintedLabel { Text = "Сайты, которым доверяем", Font = Theme.SubtitleFont, ForeColor = Theme.PrimaryText,
                                          Location = new Point(P + Theme.Scale(24), py) });
             lCount = new PaintedLabel { Font = Theme.Small, ForeColor = Theme.MutedText, AutoSize = false,
                                TextAlign = ContentAlignment.MiddleRight,
                                Location = new Point(P + CW - Theme.Scale(154), py + Theme.Scale(4)), Size = new Size(Theme.Scale(130), Theme.Small.Height),
-                               Parent = lcard2 };
+                               Parent = lCard };
 
             int bx = Theme.Scale(118);
-            var pill = new Pill { Size = new Size(pillW, ci), Location = new Point(P + Theme.Scale(24), fy), Parent = lcard2 };
+            var pill = new Pill { Size = new Size(pillW, inputH), Location = new Point(P + Theme.Scale(24), fy), Parent = lCard };
             tAdd = new TextBox { BorderStyle = BorderStyle.None, Font = Theme.Body, BackColor = Theme.Field, ForeColor = Theme.PrimaryText,
-                                 Location = new Point(Theme.Scale(18), (ci - Theme.Body.Height) / 2), Size = new Size(pill.Width - Theme.Scale(36), Theme.Body.Height), Parent = pill };
+                                 Location = new Point(Theme.Scale(18), (inputH - Theme.Body.Height) / 2), Size = new Size(pill.Width - Theme.Scale(36), Theme.Body.Height), Parent = pill };
             tAdd.KeyDown += delegate(object s, KeyEventArgs e) {
                 // SuppressKeyPress stops the single-line TextBox from beeping on Enter.
                 if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; DoAdd(); }
             };
-            bAdd = new Btn { Text = "Добавить", Size = new Size(bx, ci),
-                             Location = new Point(P + CW - Theme.Scale(24) - bx, fy), Parent = lcard2 };
+            bAdd = new Btn { Text = "Добавить", Size = new Size(bx, inputH),
+                             Location = new Point(P + CW - Theme.Scale(24) - bx, fy), Parent = lCard };
             bAdd.Click += delegate { DoAdd(); };
 
             lMsg = new PaintedLabel { Font = Theme.Small, ForeColor = Theme.Sec, AutoSize = false,
-                             Location = new Point(P + Theme.Scale(26), cy), Size = new Size(CW - Theme.Scale(52), Theme.Small.Height ), Parent = lcard2 };
+                             Location = new Point(P + Theme.Scale(26), cy), Size = new Size(CW - Theme.Scale(52), Theme.Small.Height ), Parent = lCard };
 
             // IntegralHeight off keeps the list exactly fit pixels tall, matching the computed
             // card. MultiExtended lets Delete remove several rows at once.
             list = new ListBox { BorderStyle = BorderStyle.None, Font = Theme.Body, BackColor = Theme.Card,
-                                 DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = cl,
+                                 DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = rowH,
                                  IntegralHeight = false, SelectionMode = SelectionMode.MultiExtended,
-                                 Location = new Point(P + Theme.Scale(10), ly), Size = new Size(CW - Theme.Scale(36), fit), Parent = lcard2 };
+                                 Location = new Point(P + Theme.Scale(10), ly), Size = new Size(CW - Theme.Scale(36), fit), Parent = lCard };
             list.DrawItem += DrawRow;
             list.KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Delete) DoDelete(); };
             // A double click re-checks an existing entry. The probe can still add missing names
             // from its certificate.
             list.DoubleClick += delegate { if (list.SelectedItem != null) ProbeAsync((string)list.SelectedItem, false); };
 
-            bDel = new Btn { Text = "Удалить выбранные", Danger = true, Size = new Size(Theme.Scale(200), ch),
-                             Location = new Point(P + Theme.Scale(24), list1), Parent = lcard2 };
+            bDel = new Btn { Text = "Удалить выбранные", Danger = true, Size = new Size(Theme.Scale(200), smallBtnH),
+                             Location = new Point(P + Theme.Scale(24), buttonsY), Parent = lCard };
             bDel.Click += delegate { DoDelete(); };
-            bFolder = new Btn { Text = "Папка", Size = new Size(Theme.Scale(104), ch),
-                                Location = new Point(P + CW - Theme.Scale(128), list1), Parent = lcard2 };
+            bFolder = new Btn { Text = "Папка", Size = new Size(Theme.Scale(104), smallBtnH),
+                                Location = new Point(P + CW - Theme.Scale(128), buttonsY), Parent = lCard };
             bFolder.Click += delegate { try { System.Diagnostics.Process.Start("explorer.exe", Core.DataDir); } catch { } };
 
             // ── применить ──
-            int ay = ltop + tail1 + Theme.Scale(18);
+            int ay = ltop + listCardH + Theme.Scale(18);
             bApply = new Btn { Text = "Применить", Primary = true, Font = Theme.BodyB, Size = new Size(Theme.Scale(200), btnH),
                                Location = new Point(W - M - Theme.Scale(200), ay) };
             bApply.Click += delegate { DoApply(); };
