@@ -68,7 +68,7 @@ namespace Tropa {
             var title = new PaintedLabel { Text = "Тропа", Font = Theme.TitleFont, ForeColor = Theme.PrimaryText,
                                   Location = new Point(M, Theme.Scale(26)) };
             Controls.Add(title);
-            Controls.Add(new PaintedLabel { Text = "Российские сертификаты в браузере", Font = Theme.Small, ForeColor = Theme.Sec,
+            Controls.Add(new PaintedLabel { Text = "Российские сертификаты в браузере", Font = Theme.Small, ForeColor = Theme.SecondaryText,
                                    Location = new Point(M + Theme.Scale(2), Theme.Scale(26) + title.PreferredHeight + Theme.Scale(2)) });
 
             // Vertical step between the subtitle line and the hint line on both cards.
@@ -80,7 +80,7 @@ namespace Tropa {
 
             lState = new PaintedLabel { Font = Theme.SubtitleFont, ForeColor = Theme.PrimaryText,
                                Location = new Point(P + Theme.Scale(56), P + Theme.Scale(20)), Parent = sCard };
-            lStateSub = new PaintedLabel { Font = Theme.Small, ForeColor = Theme.Sec,
+            lStateSub = new PaintedLabel { Font = Theme.Small, ForeColor = Theme.SecondaryText,
                                   Location = new Point(P + Theme.Scale(56), P + Theme.Scale(20) + Theme.SubtitleFont.Height + Theme.Scale(4)), Parent = sCard };
             lHint = new PaintedLabel { Font = Theme.Small, ForeColor = Theme.Warn,
                               Location = new Point(P + Theme.Scale(56), P + Theme.Scale(20) + Theme.SubtitleFont.Height + Theme.Scale(4) + lineH), Parent = sCard };
@@ -88,7 +88,7 @@ namespace Tropa {
             // Same size and position as bCert, so the two cards line up.
             bOff = new Btn { Text = "Отключить", Size = new Size(Theme.Scale(118), Theme.Scale(38)),
                              Location = new Point(P + CW - Theme.Scale(140), P + Theme.Scale(33)), Parent = sCard };
-            bOff.Click += delegate { Core.Disable(); RefreshView(); Msg("Доверие отключено во всех браузерах.", Theme.Sec); };
+            bOff.Click += delegate { Core.Disable(); RefreshView(); Msg("Доверие отключено во всех браузерах.", Theme.SecondaryText); };
 
             // ── сертификат ──
             int inputH = Theme.Body.Height + Theme.Scale(18);
@@ -99,7 +99,7 @@ namespace Tropa {
             var cCard = NewCard(cardY, Theme.Scale(112));
             lCertT = new PaintedLabel { Font = Theme.SubtitleFont, ForeColor = Theme.PrimaryText,
                                Location = new Point(P + Theme.Scale(24), P + Theme.Scale(20)), Parent = cCard };
-            lCertSub = new PaintedLabel { Font = Theme.Small, ForeColor = Theme.Sec,
+            lCertSub = new PaintedLabel { Font = Theme.Small, ForeColor = Theme.SecondaryText,
                                  Location = new Point(P + Theme.Scale(24), P + Theme.Scale(20) + Theme.SubtitleFont.Height + Theme.Scale(4)), Parent = cCard };
             lCertOk = new PaintedLabel { Font = Theme.Small, ForeColor = Theme.SuccessColor,
                                 Location = new Point(P + Theme.Scale(24), P + Theme.Scale(20) + Theme.SubtitleFont.Height + Theme.Scale(4) + lineH), Parent = cCard };
@@ -161,7 +161,7 @@ namespace Tropa {
                              Location = new Point(P + CW - Theme.Scale(24) - bx, fy), Parent = lCard };
             bAdd.Click += delegate { DoAdd(); };
 
-            lMsg = new PaintedLabel { Font = Theme.Small, ForeColor = Theme.Sec, AutoSize = false,
+            lMsg = new PaintedLabel { Font = Theme.Small, ForeColor = Theme.SecondaryText, AutoSize = false,
                              Location = new Point(P + Theme.Scale(26), cy), Size = new Size(CW - Theme.Scale(52), Theme.Small.Height ), Parent = lCard };
 
             // IntegralHeight off keeps the list exactly fit pixels tall, matching the computed
@@ -191,7 +191,7 @@ namespace Tropa {
             Controls.Add(bApply);
 
             lFoot = new PaintedLabel { Text = "После изменений закройте браузер\nполностью и откройте заново.",
-                              Font = Theme.Small, ForeColor = Theme.Sec,
+                              Font = Theme.Small, ForeColor = Theme.SecondaryText,
                               Location = new Point(M + Theme.Scale(2), ay + (btnH - Theme.Small.Height * 2) / 2) };
             Controls.Add(lFoot);
 
@@ -264,7 +264,7 @@ namespace Tropa {
 
             dot.Color = on ? Theme.SuccessColor : Theme.MutedText;
             lState.Text = on ? "Включено" : "Выключено";
-            lState.ForeColor = on ? Theme.PrimaryText : Theme.Sec;
+            lState.ForeColor = on ? Theme.PrimaryText : Theme.SecondaryText;
             string names = on ? string.Join(", ", confs.Select(b => b.Name).ToArray())
                      : inst.Count > 0 ? "найдены: " + string.Join(", ", inst.Select(b => b.Name).ToArray())
                      : "браузеры не найдены";
@@ -349,7 +349,7 @@ namespace Tropa {
             // download.
             bCert.Enabled = false;
             bCert.Text = "…";
-            Msg("Скачиваю сертификат…", Theme.Sec);
+            Msg("Скачиваю сертификат…", Theme.SecondaryText);
             new Thread(delegate() {
                 string err = null;
                 // Exceptions are turned into a message, because the thread has no other way to
@@ -395,12 +395,12 @@ namespace Tropa {
             foreach (var d in sel) domains.Remove(d);
             Core.SaveDomains(domains);
             RefreshView();
-            Msg("Удалено: " + sel.Count + ". Нажмите «Применить».", Theme.Sec);
+            Msg("Удалено: " + sel.Count + ". Нажмите «Применить».", Theme.SecondaryText);
         }
 
         // Читает сертификат, предъявляемый сервером, и добавляет в список остальные его имена.
         void ProbeAsync(string host, bool added) {
-            Msg((added ? "Добавлен " : "Проверяю ") + host + " — смотрю его сертификат…", Theme.Sec);
+            Msg((added ? "Добавлен " : "Проверяю ") + host + " — смотрю его сертификат…", Theme.SecondaryText);
             new Thread(delegate() {
                 var p = Core.ProbeHost(host);
                 BeginInvoke((Action)delegate {
@@ -421,7 +421,7 @@ namespace Tropa {
                     }
 
                     if (p.Kind == Core.Probe.Other && extra.Count == 0) {
-                        Msg(host + " — обычный сертификат, он и так открывается.", Theme.Sec);
+                        Msg(host + " — обычный сертификат, он и так открывается.", Theme.SecondaryText);
                         return;
                     }
                     if (extra.Count > 0) {
