@@ -460,9 +460,9 @@ namespace Tropa {
             using (var g = Graphics.FromImage(bmp)) {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.Clear(Color.Transparent);
-                using (var br = new SolidBrush(Color.FromArgb(0x2f, 0x5d, 0x43)))
+                using (var br = new SolidBrush(Theme.Accent))
                 using (var p = Theme.Round(new Rectangle(2, 2, 60, 60), 14)) g.FillPath(br, p);
-                using (var pen = new Pen(Color.FromArgb(0xf4, 0xf0, 0xe8), 7)) {
+                using (var pen = new Pen(Theme.GradientStart, 7)) {
                     pen.StartCap = LineCap.Round; pen.EndCap = LineCap.Round;
                     g.DrawBeziers(pen, new[] { new Point(22, 52), new Point(22, 38), new Point(42, 36), new Point(42, 22), new Point(42, 12), new Point(30, 12), new Point(26, 12) });
                 }
