@@ -326,8 +326,7 @@ namespace Tropa
         {
             // For "*.vtb.ru", the "*" and then the "." are removed to get "vtb.ru". The "." + dom
             // suffix test stops "notvtb.ru" from matching "vtb.ru".
-            string n = name.TrimStart('*');
-            string stripped = n.TrimStart('.');
+            string stripped = name.TrimStart('*').TrimStart('.');
             foreach (string dom in allowed)
                 if (stripped == dom || stripped.EndsWith("." + dom, StringComparison.Ordinal)) return true;
             return false;
@@ -368,7 +367,7 @@ namespace Tropa
                             {
                                 // The callback returns true so the leaf is captured even when the
                                 // chain is untrusted or the name mismatches.
-                                if (c != null) leaf = new X509Certificate2(c);   // captured even if chain untrusted
+                                if (c != null) leaf = new X509Certificate2(c);
                                 return true;
                             }))
                             {
